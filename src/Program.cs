@@ -47,10 +47,11 @@ class Program
                     {
                         await InitializeDropboxTokensAsync();
 
-                        new System.Threading.Timer(async _ =>
+                        using var timer = new System.Threading.Timer(async _ =>
                         {
                             await RefreshAccessTokenAsync(); // Silent background service
                         }, null, TimeSpan.FromHours(3), TimeSpan.FromHours(3));
+                        await Task.Delay(System.Threading.Timeout.Infinite);
 
                     }
                     else
@@ -89,7 +90,7 @@ class Program
         try
         {
             using var client = new WebClient();
-            var url = "https://api.dropboxapi.com/oauth2/token";
+            var url = (Environment.GetEnvironmentVariable("DROPBOX_API_URL") ?? "https://api.dropboxapi.com") + "/oauth2/token";
             var values = new NameValueCollection
             {
                 {"grant_type", "refresh_token"},
