@@ -110,8 +110,7 @@ class Program
        }
         catch (Exception ex)
         {
-            // On failure output.txt keeps what was last written, such as "tokenFileExists", and
-            // the error goes only to the console.
+            File.WriteAllText(@"D:\output.txt", $"Error: {ex.Message}");
             Console.WriteLine("⚠️ Token refresh failed: " + ex.Message);
         }
         // The body runs synchronously, and this await only keeps the method awaitable.

@@ -90,9 +90,9 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public async Task RefusedRefreshLeavesTokenFileExists()
+    public async Task RefusedRefreshWritesError()
     {
         await Refresh("wrong");
-        Assert.Equal("tokenFileExists", Output);
+        Assert.Equal("Error: The remote server returned an error: (400) Bad Request.", Output);
     }
 }
