@@ -11,7 +11,7 @@ class Program
 {
     private static string? accessToken;
     private static string? refreshToken;
-    private static string InvalidTokenException = "";
+    private static string downloadErrorMessage = "";
         private static string clientId = "YOUR_DROPBOX_APP_KEY";
     private static string clientSecret = "YOUR_DROPBOX_APP_SECRET";
     private static string redirectUri = "http://localhost:5000/";
@@ -39,11 +39,11 @@ class Program
                 catch(Exception e)
                 {
                     File.WriteAllText(@"D:\output.txt", $"Error: {e.Message}");
-                    InvalidTokenException = e.Message;
+                    downloadErrorMessage = e.Message;
                     // Only the text before the first '/' in the error message is compared, so
                     // "expired_access_token/..." matches and a message without '/' is compared
                     // whole. The refresh runs only on the named machine.
-                    if (InvalidTokenException.Split('/')[0] == "expired_access_token" && System.Environment.MachineName.Equals("ADMIN-WORKSTATION"))
+                    if (downloadErrorMessage.Split('/')[0] == "expired_access_token" && System.Environment.MachineName.Equals("ADMIN-WORKSTATION"))
                     {
                         await InitializeDropboxTokensAsync();
 
